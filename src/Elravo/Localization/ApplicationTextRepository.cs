@@ -31,7 +31,7 @@ namespace Elravo.Localization
         public void LoadFromFile(string aFilename)
         {
             QmlDocument lDocument = QmlDocument.CreateFromFile(aFilename, QmlDocument.GetDefaultReaderSettings());
-            foreach (QmlElementNode lNode in lDocument.SelectNodes("Text"))
+            foreach (QmlElementNode lNode in lDocument.RootNode.SelectNodes("Text"))
             {
                 AddText(lNode.Attributes["Lid"], string.Concat(lNode.Nodes.OfType<QmlTextNode>().Select(aText => aText.Text)));
             }

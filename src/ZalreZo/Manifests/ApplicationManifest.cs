@@ -104,7 +104,7 @@ namespace ZalreZo.Manifests {
         lFiles.Add(EntryAssembly.Location);
       }
       lFiles.AddRange(Packages.Values.Where(aPackage => aPackage.AssemblyFile != null).Select(aPackage => aPackage.GetFullFilename(aPackage.AssemblyFile)));
-      return lFiles.Where(File.Exists).Select(aFile => new VersionEntry {
+      return lFiles.Where(File.Exists).Distinct().Select(aFile => new VersionEntry {
         Name = FileUtils.GetFilename(aFile),
         VersionNumber = FileUtils.GetVersionString(aFile)
       }).ToList();
