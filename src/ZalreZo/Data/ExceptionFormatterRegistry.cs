@@ -122,7 +122,10 @@ namespace ZalreZo.Data
                         // node through a recursive FormatExceptionChain call.
                         FormatExceptionChain(lReflException.LoaderExceptions[i], lResult, aIncludeDevDetails);
                     }
-                    if (lReflException.Types[i] == null)
+                }
+                foreach (Type lType in lReflException.Types)
+                {
+                    if (lType == null)
                     {
                         ++lNulls;
                     }
