@@ -1,6 +1,6 @@
 /*
  * The launcher run as the program runs it: on the sample manifest, with the loglevel switch, and
- * on a manifest naming a missing package; and the crash packet it builds.
+ * on a manifest naming a missing package, and on a package that crashes.
  */
 using System;
 using System.Diagnostics;
@@ -69,15 +69,16 @@ namespace ZalreZo.Tests {
       Assert.IsTrue(lError.Contains("The package 'Missing' could not be found: " + lFolder + "Missing.dll"), lError);
     }
 
-    private class TestLauncher : ManifestLauncherBase {
-      public TestLauncher(string aManifestFilename) : base(new string[0], aManifestFilename) {
-      }
-    }
-
     [Test]
-    public void CrashPacketHoldsTheExceptionDump() {
-      string lZip = NewFolder() + "Crash.zip";
-      new TestLauncher(sBinPath + "SampleApp.AppManifest").CreateCrashPacket(lZip, new Exception("outer failure", new InvalidOperationException("inner failure")));
+    public void CrashWritesPacketReportsItAndEnds() {
+      string lFolder = NewFolder(), lOutput, lError;
+      File.WriteAllText(lFolder + "Crashing.AppManifest",
+        "<AppManifest><Info><TechnicalName Value='Crashing' /><DisplayName Value='Crashing App' /></Info><Texts File='" + sBinPath + "Bootstrap.texts' />" +
+        "<EntryPoint Package='Crashing' Class='ZalreZo.Tests.ThrowingRunner' /><Packages><Package Name='Crashing' Group='Application' Assembly='" +
+        typeof(ThrowingRunner).Assembly.Location + "' /></Packages></AppManifest>");
+      Assert.IsTrue(RunLauncher("-manifest " + lFolder + "Crashing.AppManifest -fld " + lFolder, out lOutput, out lError) != 0, "killed");
+      string lZip = Directory.GetFiles(lFolder, "CrashInfo_*.zip").Single();
+      Assert.IsTrue(lError.Contains("Crashing App has just crashed") && lError.Contains(lZip), lError);
       using (ZipArchive lArchive = ZipFile.OpenRead(lZip)) {
         using (var lReader = new StreamReader(lArchive.GetEntry("ExceptionDump.txt").Open())) {
           string lDump = lReader.ReadToEnd();
@@ -85,6 +86,12 @@ namespace ZalreZo.Tests {
         }
         Assert.IsTrue(lArchive.GetEntry("ModuleList.txt") != null, "module list");
       }
+    }
+  }
+
+  public class ThrowingRunner : IApplicationRunner {
+    public void RunApplication() {
+      throw new InvalidOperationException("outer failure", new ArgumentException("inner failure"));
     }
   }
 }

@@ -20,6 +20,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Windows.Threading;
 using ZalreZo.Data;
 using ZalreZo.Logger;
 using ZalreZo.Manifests;
@@ -1571,10 +1572,13 @@ namespace ZalreZo.Bootstrapping
                 {
                     if (aAppManifest != null)
                     {
-                        // Runs through the UI dispatcher, because clipboard access needs an STA
-                        // thread.
-                        aAppManifest.UiDispatcher.Invoke(
-                            new Action(() => CopyToClipboard(aCrashInfoFilename)));
+                        // Runs on the UI dispatcher's thread, because clipboard access needs an
+                        // STA thread; directly when already on it.
+                        if (aAppManifest.UiDispatcher.CheckAccess())
+                            CopyToClipboard(aCrashInfoFilename);
+                        else
+                            aAppManifest.UiDispatcher.Invoke(DispatcherPriority.Send,
+                                new Action(() => CopyToClipboard(aCrashInfoFilename)));
                     }
                 }
                 // ReSharper disable once EmptyGeneralCatchClause

@@ -153,11 +153,15 @@ namespace ZalreZo.Manifests {
       string msg = aParams == null ? message : string.Format(message, aParams);
       Logger.Fatal(msg);
       if (IsInteractive) {
-        // Invoke blocks until the message box is closed, so Kill below runs only after the user
-        // has dismissed it.
-        UiDispatcher.Invoke(DispatcherPriority.Send, new Action(() => {
+        // Both calls block until the message box is closed, so Kill below runs only after the
+        // user has dismissed it.
+        if (UiDispatcher.CheckAccess()) {
           ShowMessage(msg);
-        }));
+        } else {
+          UiDispatcher.Invoke(DispatcherPriority.Send, new Action(() => {
+            ShowMessage(msg);
+          }));
+        }
       }
       else {
         Console.Error.WriteLine(msg);
