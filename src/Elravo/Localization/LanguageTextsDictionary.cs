@@ -56,7 +56,7 @@ namespace Elravo.Localization
 
 
         /// <summary>
-        /// A missing key returns aDefault without touching the cache, and a cached null value also
+        /// A missing key returns aDefault without touching the cache, and a stored null value also
         /// yields aDefault.
         /// </summary>
         public string this[Int32 aKey, string aDefault] 
@@ -75,7 +75,7 @@ namespace Elravo.Localization
                 IsCacheValid = true;
                 CachedKey = aKey;
                 CachedValue = lValue;
-                return lValue;
+                return lValue ?? aDefault;
             }
         }
 

@@ -562,8 +562,9 @@ namespace ZalreZo.Bootstrapping
             aAppInstance.VersionFolderName = mVersionFolder;
             
             // Uses the folder StartLogging chose. When file logging was off, mLogPath is null and
-            // the version-specific user profile's Logs folder is used instead.
-            aAppInstance.LogPath = FileUtils.CleanPath( mLogPath ?? (aAppInstance.VersionSpecificUserProfileFolderPath + "Logs") );
+            // the version-specific user profile's Logs folder is used instead, and kept in mLogPath
+            // for the native mount point and crash packets.
+            aAppInstance.LogPath = mLogPath = FileUtils.CleanPath( mLogPath ?? (aAppInstance.VersionSpecificUserProfileFolderPath + "Logs") );
             aAppInstance.IsDevelopment = CommandLineParams.HasSwitch("dev");
             aAppInstance.IsDebugBuild = IsDebugBuild;
 
@@ -1565,6 +1566,7 @@ namespace ZalreZo.Bootstrapping
                 // The zip lands in the log folder, named "CrashInfo_" plus the local time down to
                 // the minute.
                 string aCrashInfoFilename = mLogPath + "CrashInfo_" + aDateString + ".zip";
+                FileUtils.SafeCreateDirectory(mLogPath);
 
                 CreateCrashPacket(aCrashInfoFilename, aException);
 

@@ -207,8 +207,21 @@ namespace ZalreZo.Data
         public static String BuildSimpleDump(Exception aException, bool aCollapseString, String aText, params Object[] aArgs)
         {
             // Without header text the fixed default header is used, and aArgs are formatted into
-            // the header.
-            StringTreeNode lRootNode = new StringTreeNode(string.Format(aText ?? "Exception catched", aArgs));
+            // the header. A header that does not format stays raw text followed by one indented
+            // line per argument, as in the developer dump.
+            String lHeader = aText;
+            try
+            {
+                lHeader = string.Format(aText ?? "Exception catched", aArgs);
+            }
+            catch (FormatException)
+            {
+                for (int i = 0; i < aArgs.Length; ++i)
+                {
+                    lHeader += String.Format("\r\n  {0}: {1}", i, aArgs[i]);
+                }
+            }
+            StringTreeNode lRootNode = new StringTreeNode(lHeader);
             ExceptionFormatterRegistry.FormatExceptionChain(aException, lRootNode, false);
             // With collapsing on and exactly one formatted exception, only the header line is
             // returned and the exception node is left out.
