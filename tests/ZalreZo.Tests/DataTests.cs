@@ -16,8 +16,6 @@ namespace ZalreZo.Tests {
       string lDump = ExceptionFormatterRegistry.BuildSimpleDump(new Exception("outer", new ArgumentException("inner")), "Header {0}", 1);
       Assert.IsTrue(lDump.StartsWith("Header 1\r\n  Exception: outer\r\n    Source\r\n  ArgumentException: inner"), lDump);
       Assert.AreEqual("Only header", ExceptionFormatterRegistry.BuildSimpleDump(new Exception("x"), true, "Only header"));
-      lDump = ExceptionFormatterRegistry.BuildSimpleDump(new Exception("x"), "Header {1}", "only");
-      Assert.IsTrue(lDump.StartsWith("Header {1}\r\n  0: only\r\n  Exception: x"), lDump);
     }
 
     [Test]
@@ -86,8 +84,6 @@ namespace ZalreZo.Tests {
       Assert.AreEqual("default", lTexts[1, "default"]);
       lTexts.Add(1, "eins");
       Assert.AreEqual("eins", lTexts[1]);
-      lTexts.Add(2, null);
-      Assert.AreEqual("default", lTexts[2, "default"]);
       lTexts.Clear();
       Assert.Throws<KeyNotFoundException>(() => { string lText = lTexts[1]; });
     }

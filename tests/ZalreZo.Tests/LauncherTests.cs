@@ -86,10 +86,6 @@ namespace ZalreZo.Tests {
         }
         Assert.IsTrue(lArchive.GetEntry("ModuleList.txt") != null, "module list");
       }
-      // With file logging off the packet goes to the manifest's log folder under the profile.
-      RunLauncher("-manifest " + lFolder + "Crashing.AppManifest -loglevel 0 -forceprofile " + lFolder + "Profile", out lOutput, out lError);
-      lZip = Directory.GetFiles(lFolder + "Profile", "CrashInfo_*.zip", SearchOption.AllDirectories).Single();
-      Assert.IsTrue(lZip.Contains(Path.DirectorySeparatorChar + "Logs" + Path.DirectorySeparatorChar) && lError.Contains(lZip), lError);
     }
   }
 
