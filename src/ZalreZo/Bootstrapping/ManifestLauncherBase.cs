@@ -215,7 +215,7 @@ namespace ZalreZo.Bootstrapping
                 var aManifest = ApplicationManifest.Instance;
                 if( aManifest == null )
                 {
-                    return FileUtils.ToFilename( ApplicationName );;
+                    return FileUtils.ToFilename( ApplicationName );
                 }
                 return aManifest.TechnicalName;
             }
@@ -342,7 +342,7 @@ namespace ZalreZo.Bootstrapping
         /// </summary>
         protected virtual void DomainUnhandledException(object aSender, UnhandledExceptionEventArgs aArgs)
         {
-            HideSlash();
+            HideSplash();
             if (ApplicationManifest.Instance == null || !ApplicationManifest.Instance.IsUnitTested)
             {
                 PresentException(aArgs.ExceptionObject as Exception);
@@ -355,14 +355,14 @@ namespace ZalreZo.Bootstrapping
         /// </summary>
         protected void ApplicationThreadException(object aSender, ThreadExceptionEventArgs aArgs)
         {
-            HideSlash();
+            HideSplash();
             if (ApplicationManifest.Instance == null || !ApplicationManifest.Instance.IsUnitTested)
             {
                 PresentException(aArgs.Exception);
             }
         }
 
-        private void HideSlash()
+        private void HideSplash()
         {
             // Errors while destroying the splash are ignored, so they cannot replace the exception
             // being reported.
@@ -420,8 +420,8 @@ namespace ZalreZo.Bootstrapping
             }
 
             string aPath = FileUtils.GetPath(aArgs.LoadedAssembly.ManifestModule.FullyQualifiedName);
-            bool aSnoopFound = File.Exists(aPath + "Inspector.exe");
-            if (aSnoopFound)
+            bool aInspectorFound = File.Exists(aPath + "Inspector.exe");
+            if (aInspectorFound)
             {
                 ApplicationManifest.GetLogger().Debug("Inspector detected");
             }
@@ -999,7 +999,7 @@ namespace ZalreZo.Bootstrapping
                     }
                     else
                     {
-                        aToUseFileLogger = (ExternalLog ?? new DummyLogger());
+                        aToUseFileLogger = ExternalLog ?? new DummyLogger();
                     }
 
                     // AppLogger always gets the file logger or its substitute, never the
@@ -1058,9 +1058,9 @@ namespace ZalreZo.Bootstrapping
 
             if (CommandLineParams.HasSwitch("LogToDebugOut"))
             {
-                var aDebugOutLoggger = new DebugOutLogger();
-                aDebugOutLoggger.SetFullLogging();
-                BootLogger.AddTarget(aDebugOutLoggger);                    
+                var aDebugOutLogger = new DebugOutLogger();
+                aDebugOutLogger.SetFullLogging();
+                BootLogger.AddTarget(aDebugOutLogger);                    
             }
 
             // Level 0 silences all output, 1 keeps problems only, 2 adds info and notes, and 3
@@ -1274,8 +1274,7 @@ namespace ZalreZo.Bootstrapping
         /// </summary>
         public void Setup()
         {
-            Thread aCurrentThread = Thread.CurrentThread;
-            MainThreadId = aCurrentThread.ManagedThreadId;
+            MainThreadId = Thread.CurrentThread.ManagedThreadId;
 
             // Thread.Name can be set only once; if the thread is already named, the exception is
             // ignored.

@@ -169,7 +169,7 @@ namespace ZalreZo.Data
                     Object obj = lArgs[i];
                     if (obj == null)
                     {
-                        lResult.AddTextEntry(string.Format("Arg{0}", i), string.Format("<null>"));
+                        lResult.AddTextEntry(string.Format("Arg{0}", i), "<null>");
                     }
                     else
                     {
@@ -237,12 +237,12 @@ namespace ZalreZo.Data
         {
             try
             {
-                String sb = String.Empty;
+                String lDump = String.Empty;
                 try
                 {
                     // If the header does not format, for example "{1}" with one argument, it falls
                     // back to the raw text followed by one indented line per argument.
-                    sb = String.Format(aText ?? "Exception catched", aArgs);
+                    lDump = String.Format(aText ?? "Exception catched", aArgs);
                 }
                 catch (Exception)
                 {
@@ -252,7 +252,7 @@ namespace ZalreZo.Data
                     {
                         lSb.AppendFormat("  {0}: {1}\r\n", i, aArgs[i]);
                     }
-                    sb = lSb.ToString();
+                    lDump = lSb.ToString();
                 }
 
                 var man = ApplicationManifest.Instance;
@@ -277,12 +277,12 @@ namespace ZalreZo.Data
 
                 // The separator line is added only when there is header text to separate from the
                 // tree.
-                if (sb.Length > 0)
+                if (lDump.Length > 0)
                 {
-                    sb += ("\r\n\r\n--------------------\r\n");
+                    lDump += "\r\n\r\n--------------------\r\n";
                 }
-                sb += (StringTreeNode.GetTreeText(lAdditionalInfo));
-                return sb;
+                lDump += StringTreeNode.GetTreeText(lAdditionalInfo);
+                return lDump;
             }
             catch
             {

@@ -131,23 +131,22 @@ namespace ZalreZo.Qml {
     /// <summary>
     /// xml attribute parser from XmlReader
     /// </summary>
-    /// <param name="AReader"></param>
+    /// <param name="aReader"></param>
     /// <param name="aCurrentNode"></param>
-    private static void ReadAttributes(XmlReader AReader, QmlElementNode aCurrentNode) {
+    private static void ReadAttributes(XmlReader aReader, QmlElementNode aCurrentNode) {
       // Called while the reader sits on the element node; it moves the reader onto each attribute
       // by index and stores the name and value in the node's attribute dictionary, overwriting an
-      // entry with the same name. The Attributes collection must really be a Dictionary<string,
-      // string> or the cast throws.
-      if (!AReader.HasAttributes)
+      // entry with the same name.
+      if (!aReader.HasAttributes)
         return;
 
-      for (int i = 0; i < AReader.AttributeCount; ++i) {
-        AReader.MoveToAttribute(i);
-        string name = AReader.Name;
-        AReader.ReadAttributeValue();
-        string value = AReader.Value;
+      for (int i = 0; i < aReader.AttributeCount; ++i) {
+        aReader.MoveToAttribute(i);
+        string name = aReader.Name;
+        aReader.ReadAttributeValue();
+        string value = aReader.Value;
 
-        ((Dictionary<string, string>)aCurrentNode.Attributes)[name] = value;
+        aCurrentNode.Attributes[name] = value;
       }
     }
 
@@ -327,36 +326,36 @@ namespace ZalreZo.Qml {
     /// unmodified and never trims text.
     /// </summary>
     private static void ConvertNode(XmlElement aXmlNode, QmlElementNode aQmlNode) {
-      foreach (XmlAttribute Att in aXmlNode.Attributes) {
-        aQmlNode.Attributes.Add(Att.Name, Att.Value);
+      foreach (XmlAttribute lAttribute in aXmlNode.Attributes) {
+        aQmlNode.Attributes.Add(lAttribute.Name, lAttribute.Value);
       }
 
-      foreach (XmlNode XmlNode in aXmlNode.ChildNodes) {
-        switch (XmlNode.NodeType) {
+      foreach (XmlNode lXmlChild in aXmlNode.ChildNodes) {
+        switch (lXmlChild.NodeType) {
           case XmlNodeType.Comment:
-            aQmlNode.AddNode(new QmlCommentNode(XmlNode.Value));
+            aQmlNode.AddNode(new QmlCommentNode(lXmlChild.Value));
             break;
 
           case XmlNodeType.Element:
-            var QNode = new QmlElementNode(XmlNode.Name);
-            aQmlNode.AddNode(QNode);
-            ConvertNode((XmlElement)XmlNode, QNode);
+            var lQmlChild = new QmlElementNode(lXmlChild.Name);
+            aQmlNode.AddNode(lQmlChild);
+            ConvertNode((XmlElement)lXmlChild, lQmlChild);
             break;
 
           case XmlNodeType.CDATA: {
-              string lInput = ZalreZo.StaticUtils.StringUtils.NormalizeNewLines(XmlNode.Value);
+              string lInput = ZalreZo.StaticUtils.StringUtils.NormalizeNewLines(lXmlChild.Value);
               aQmlNode.AddNode(new QmlCDataNode(lInput));
               break;
             }
 
           case XmlNodeType.Text: {
-              string lInput = ZalreZo.StaticUtils.StringUtils.NormalizeNewLines(XmlNode.Value);
+              string lInput = ZalreZo.StaticUtils.StringUtils.NormalizeNewLines(lXmlChild.Value);
               aQmlNode.AddNode(new QmlTextNode(lInput));
               break;
             }
 
           case XmlNodeType.SignificantWhitespace: {
-              string lInput = ZalreZo.StaticUtils.StringUtils.NormalizeNewLines(XmlNode.Value);
+              string lInput = ZalreZo.StaticUtils.StringUtils.NormalizeNewLines(lXmlChild.Value);
               aQmlNode.AddNode(new QmlTextNode(lInput));
               break;
             }
@@ -366,7 +365,7 @@ namespace ZalreZo.Qml {
             break;
           default:
             // Any other child type, such as an entity reference, throws.
-            throw new Exception(string.Format("unexpected node type found while reading: {0}", XmlNode.NodeType));
+            throw new Exception(string.Format("unexpected node type found while reading: {0}", lXmlChild.NodeType));
         }
       }
     }
