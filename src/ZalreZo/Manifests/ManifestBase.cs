@@ -120,9 +120,9 @@ namespace ZalreZo.Manifests {
     protected void ReadPackages(QmlElementNode aNode) {
       var lPackagesNodes = aNode.SelectNodes("Packages/Package");
 
-      foreach (QmlElementNode PackageNode in lPackagesNodes) {
+      foreach (QmlElementNode lPackageNode in lPackagesNodes) {
         var lPackage = new Package(this);
-        lPackage.Read(PackageNode);
+        lPackage.Read(lPackageNode);
         // Packages are keyed by name; a second package with the same name makes Dictionary.Add
         // throw.
         this.mPackages.Add(lPackage.Name, lPackage);
